@@ -22,7 +22,7 @@ namespace VelvaRel.Tests;
 /// or without WireGuard/wireguard.exe in it, and with a fresh log (LocalApplicationData follows
 /// XDG_DATA_HOME on Linux).
 /// </summary>
-public class WireGuardServiceTests
+public class WireGuardServiceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
 
@@ -31,6 +31,8 @@ public class WireGuardServiceTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
         Environment.CurrentDirectory = _dir;
     }
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     private string Log => File.ReadAllText(Path.Combine(_dir, "Belnetor", "launcher.log"));
 
