@@ -68,19 +68,20 @@ public class WireGuardServiceTests : IDisposable
         var text = "[Interface]\nPrivateKey = " + Guid.NewGuid();
         await WireGuardService.ActivateTunnelAsync(text);
         Assert.Equal(text, File.ReadAllText(WireGuardService.ConfigPath));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, new DirectoryInfo(WireGuardService.ConfigDir).UnixFileMode);
     }
 
     [Fact]
     public async Task DeactivateWithoutWireGuardSucceeds() => Assert.True(await WireGuardService.DeactivateTunnelAsync());
 
     [Fact]
-    public void HideManagerGuiEndsWireGuardProcesses()
+    public void HideManagerGuiLeavesWindowlessServicesRunning()
     {
         File.Copy("/bin/sleep", "wireguard");
-        using var gui = Process.Start(Path.Combine(_dir, "wireguard"), "60");
+        using var service = Process.Start(Path.Combine(_dir, "wireguard"), "60");
         WireGuardService.HideManagerGui();
-        Assert.True(gui.WaitForExit(5000));
-        Assert.Contains($"WG: hid manager pid={gui.Id}", Log);
+        Assert.False(service.WaitForExit(500));
+        service.Kill();
     }
 
     [Fact]
